@@ -1,0 +1,8 @@
+namespace Galvelin.CommonModel
+{
+    public class IdnValuePair
+    {
+        public int ID { get; set; }
+        public string Value { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Galvelin.CommonModel
+{
+    public class IdnValueParentPair : IdnValuePair
+    {
+        public int? ParentID { get; set; }
+    }
+}

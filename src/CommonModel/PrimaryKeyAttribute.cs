@@ -1,0 +1,9 @@
+using System;
+
+namespace Galvelin.CommonModel
+{
+    [AttributeUsage(AttributeTargets.Property)]
+    public class PrimaryKeyAttribute : Attribute
+    {
+    }
+}

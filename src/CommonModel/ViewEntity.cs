@@ -1,0 +1,6 @@
+namespace Galvelin.CommonModel
+{
+    public abstract class ViewEntity
+    {
+    }
+}
