@@ -11,6 +11,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace Galvelin.EntityFramework
@@ -67,6 +68,20 @@ namespace Galvelin.EntityFramework
                     let attributes = prop.GetCustomAttributes(typeof(DescriptionAttribute), false)
                     where attributes.Length == 0 || (attributes[0] as DescriptionAttribute)?.Description != "ignore"
                     select prop.Name).ToList();
+        }
+        // The values of an "in" search, sent as parameters: "1,3" or "'a','b'" gives each value without its quotes.
+        private static string[] GetSearchValues(string searchString)
+        {
+            return searchString?.Split(',').Select(v => v.Trim(' ', '\'')).ToArray();
+        }
+        // A posted column name or order ("Name", "Name desc, ID") goes into the SQL as it is, so nothing else may.
+        private static string CheckColumnNames(string names)
+        {
+            if (!string.IsNullOrEmpty(names) && !Regex.IsMatch(names, @"^\s*[\w.\[\]]+(\s+(asc|desc))?\s*(,\s*[\w.\[\]]+(\s+(asc|desc))?\s*)*$", RegexOptions.IgnoreCase))
+            {
+                throw new ArgumentException("Not a column name or order: " + names);
+            }
+            return names;
         }
         private string GenerateInsertQuery<T>(bool isIdentityTable = true) where T : BaseEntity
         {
@@ -614,19 +629,19 @@ namespace Galvelin.EntityFramework
                 switch (model.SearchOperator)
                 {
                     case "=":
-                        model.Query += " and " + model.SearchColumnName + " = @SearchString";
+                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " = @SearchString";
                         break;
                     case "in":
-                        model.Query += " and " + model.SearchColumnName + " in (" + model.SearchString + ")";
+                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " in @SearchValues";
                         break;
                     default:
-                        model.Query += " and " + model.SearchColumnName + " like '%' + @SearchString + '%'";
+                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " like '%' + @SearchString + '%'";
                         break;
                 }
             }
-            model.Query += " Order by " + model.OrderByFieldName;
+            model.Query += " Order by " + CheckColumnNames(model.OrderByFieldName);
             (string countQuery, string pagingQuery) queries = GetPagingQueries(model.Query, model.PageIndex, model.PageSize);
-            var searchParam = new { SearchString = model.SearchString };
+            var searchParam = new { SearchString = model.SearchString, SearchValues = GetSearchValues(model.SearchString) };
             var count = await GetByQueryAsync<int>(queries.countQuery, searchParam);
             return new PagedList<T>(await GetListByQueryAsync<T>(queries.pagingQuery, searchParam), count, model.PageIndex, model.PageSize);
         }
@@ -648,7 +663,7 @@ namespace Galvelin.EntityFramework
                             model.Query += " and " + searchField.FieldName + " = @SearchString";
                             break;
                         case "in":
-                            model.Query += " and " + searchField.FieldName + " in (" + model.SearchString + ")";
+                            model.Query += " and " + searchField.FieldName + " in @SearchValues";
                             break;
                         default:
                             model.Query += " and " + searchField.FieldName + " like '%' + @SearchString + '%'";
@@ -656,9 +671,9 @@ namespace Galvelin.EntityFramework
                     }
                 }
             }
-            model.Query += " Order by " + model.OrderByFieldName;
+            model.Query += " Order by " + CheckColumnNames(model.OrderByFieldName);
             (string countQuery, string pagingQuery) queries = GetPagingQueries(model.Query, model.PageIndex, model.PageSize);
-            var searchParam = new { SearchString = model.SearchString };
+            var searchParam = new { SearchString = model.SearchString, SearchValues = GetSearchValues(model.SearchString) };
             var count = await GetByQueryAsync<int>(queries.countQuery, searchParam);
             return new PagedList<T>(await GetListByQueryAsync<T>(queries.pagingQuery, searchParam), count, model.PageIndex, model.PageSize);
         }
@@ -677,7 +692,7 @@ namespace Galvelin.EntityFramework
                     model.Query += " and " + filedName + " like '%' + @SearchString + '%'";
                 }
             }
-            model.Query += " Order by " + model.OrderByFieldName;
+            model.Query += " Order by " + CheckColumnNames(model.OrderByFieldName);
             (string countQuery, string pagingQuery) queries = GetPagingQueries(model.Query, model.PageIndex, model.PageSize);
             var searchParam = new { SearchString = model.SearchString };
             var count = await GetByQueryAsync<int>(queries.countQuery, searchParam);
@@ -710,14 +725,15 @@ namespace Galvelin.EntityFramework
                 {
                     foreach (var searchcolumn in model.SearchInColumnNames)
                     {
-                        model.Select += " and " + searchcolumn + " in (" + model.SearchString + ")";
+                        model.Select += " and " + searchcolumn + " in @SearchValues";
                     }
                 }
             }
-            model.Select += " Order by " + model.OrderByFieldName;
+            model.Select += " Order by " + CheckColumnNames(model.OrderByFieldName);
             (string countQuery, string pagingQuery) queries = GetPagingQueries(model.Select, model.PageIndex, model.PageSize);
             var parameters = new DynamicParameters(param);
             parameters.Add("SearchString", model.SearchString);
+            parameters.Add("SearchValues", GetSearchValues(model.SearchString));
             var count = await GetByQueryAsync<int>(queries.countQuery, parameters);
             return new PagedList<T>(await GetListByQueryAsync<T>(queries.pagingQuery, parameters), count, model.PageIndex, model.PageSize);
         }
@@ -734,13 +750,13 @@ namespace Galvelin.EntityFramework
                 switch (model.SearchOperator)
                 {
                     case "=":
-                        model.Query += " and " + model.SearchColumnName + " = @SearchString";
+                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " = @SearchString";
                         break;
                     case "in":
-                        model.Query += " and " + model.SearchColumnName + " in (" + model.SearchString + ")";
+                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " in @SearchValues";
                         break;
                     default:
-                        model.Query += " and " + model.SearchColumnName + " like '%' + @SearchString + '%'";
+                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " like '%' + @SearchString + '%'";
                         break;
                 }
             }
@@ -748,8 +764,8 @@ namespace Galvelin.EntityFramework
             {
                 model.OrderByFieldName = "1 desc";
             }
-            model.Query += " Order by " + model.OrderByFieldName;
-            return (await _dbConnection.QueryAsync<T>(model.Query, new { SearchString = model.SearchString })).ToList();
+            model.Query += " Order by " + CheckColumnNames(model.OrderByFieldName);
+            return (await _dbConnection.QueryAsync<T>(model.Query, new { SearchString = model.SearchString, SearchValues = GetSearchValues(model.SearchString) })).ToList();
         }
         public DataTable GetDataTableFromADO(string query)
         {

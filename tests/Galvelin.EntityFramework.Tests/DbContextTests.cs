@@ -309,6 +309,9 @@ namespace Galvelin.EntityFramework.Tests
             var inList = Model("1,3");
             inList.SearchInColumnNames = new List<string> { "PlainID" };
             Assert.Equal("2: one,three", Text(await db.GetPagedList<Plain>(inList)));
+            var inNames = Model("two, three");
+            inNames.SearchInColumnNames = new List<string> { "Name" };
+            Assert.Equal("2: three,two", Text(await db.GetPagedList<Plain>(inNames)));
         }
 
         [Fact]
@@ -323,11 +326,13 @@ namespace Galvelin.EntityFramework.Tests
             Assert.Equal("3: one,two", Text(await db.GetPagedList<Plain>(Model(""))));
             Assert.Equal("1: two", Text(await db.GetPagedList<Plain>(Model("two", "Name", "="))));
             Assert.Equal("2: one,three", Text(await db.GetPagedList<Plain>(Model("1,3", "PlainID", "in"))));
+            Assert.Equal("2: two,three", Text(await db.GetPagedList<Plain>(Model("two, three", "Name", "in"))));
             Assert.Equal("2: two,three", Text(await db.GetPagedList<Plain>(Model("t", "Name"))));
 
             List<SearchField> Fields(string name, string searchOperator) => new List<SearchField> { new SearchField { FieldName = name, SearchOperator = searchOperator } };
             Assert.Equal("1: two", Text(await db.GetPagedList<Plain>(Model("two"), Fields("Name", "="))));
             Assert.Equal("2: one,three", Text(await db.GetPagedList<Plain>(Model("1,3"), Fields("PlainID", "in"))));
+            Assert.Equal("2: two,three", Text(await db.GetPagedList<Plain>(Model("two, three"), Fields("Name", "in"))));
             Assert.Equal("2: two,three", Text(await db.GetPagedList<Plain>(Model("t"), Fields("Name", "like"))));
 
             Assert.Equal("2: one,three", Text(await db.GetPagedList<Plain>(Model("e"), new List<string> { "Name" })));
@@ -344,6 +349,7 @@ namespace Galvelin.EntityFramework.Tests
             Assert.Equal(new[] { "three", "two", "one" }, (await db.GetSearchList<Plain>(new SearchPostModel { Query = "SELECT * FROM Plain" })).Select(p => p.Name));
             Assert.Equal(new[] { "two" }, (await db.GetSearchList<Plain>(Model("two", "Name", "="))).Select(p => p.Name));
             Assert.Equal(new[] { "one", "two" }, (await db.GetSearchList<Plain>(Model("1,2", "PlainID", "in"))).Select(p => p.Name));
+            Assert.Equal(new[] { "three", "two" }, (await db.GetSearchList<Plain>(Model("two, three", "Name", "in"))).Select(p => p.Name));
             Assert.Equal(new[] { "three", "two" }, (await db.GetSearchList<Plain>(Model("t", "Name", null))).Select(p => p.Name));
         }
 
