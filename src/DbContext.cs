@@ -83,6 +83,16 @@ namespace Galvelin.EntityFramework
             }
             return names;
         }
+        // A table without soft delete keeps the listed rows for the update that follows; an auditable one restores them there.
+        private string KeepListedRows<T>(string where, IEnumerable<T> list) where T : BaseEntity
+        {
+            if (typeof(T).IsSubclassOf(typeof(AuditableBaseEntity)) || list.Count() == 0)
+            {
+                return where;
+            }
+            var keys = string.Join(",", list.Select(l => Convert.ToInt32(l.GetType().GetProperty(_primarykey).GetValue(l))));
+            return (string.IsNullOrEmpty(where) ? "" : "(" + where + ") and ") + _primarykey + " not in (" + keys + ")";
+        }
         private string GenerateInsertQuery<T>(bool isIdentityTable = true) where T : BaseEntity
         {
             GetTabelNameNPrimaryKey<T>();
@@ -483,7 +493,7 @@ namespace Galvelin.EntityFramework
             GetTabelNameNPrimaryKey<T>();
             if (needToDelete)
             {
-                await DeleteSubItemsAsync<T>(parentFieldName, parentID, transaction);
+                await DeleteAsync<T>(KeepListedRows($"{parentFieldName}={parentID}", list), transaction);
             }
             foreach (var i in list)
             {
@@ -507,7 +517,7 @@ namespace Galvelin.EntityFramework
             string query = "";
             if (needToDelete)
             {
-                await DeleteAsync<T>(whereCondition, transaction);
+                await DeleteAsync<T>(KeepListedRows(whereCondition, list), transaction);
             }
 
             if (list.Count() > 0)

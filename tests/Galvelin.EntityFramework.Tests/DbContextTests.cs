@@ -207,6 +207,8 @@ namespace Galvelin.EntityFramework.Tests
             Assert.Equal(new[] { "banana2", "fig" }, await Names(db, "Items", "ParentID=1 and IsDeleted=0"));
             Assert.Equal(1, await db.SaveSubItemListAsync(new List<Item> { new Item { Name = "grape" } }, "ParentID", 1, null, false));
             Assert.Equal(new[] { "banana2", "fig", "grape" }, await Names(db, "Items", "ParentID=1 and IsDeleted=0"));
+            Assert.Equal(2, await db.SaveSubItemListAsync(new List<Plain> { new Plain { PlainID = 2, Name = "two2" }, new Plain { Name = "four" } }, "ParentID", 1));
+            Assert.Equal(new[] { "two2", "four" }, await Names(db, "Plain", "ParentID=1"));
         }
 
         [Fact]
@@ -215,8 +217,9 @@ namespace Galvelin.EntityFramework.Tests
             var db = NewContext();
             await db.SaveListAsync(new[] { new Item { ItemID = 2, Name = "banana2", ParentID = 1 }, new Item { Name = "fig", ParentID = 1 } }, "ParentID=1");
             Assert.Equal(new[] { "apple", "banana2", "fig" }, await Names(db, "Items", "IsDeleted=0"));
+            await db.SaveListAsync(new[] { new Plain { PlainID = 2, Name = "two2", ParentID = 1 } }, "ParentID=1");
             await db.SaveListAsync(new[] { new Plain { Name = "four" } }, "", null, false);
-            Assert.Equal(new[] { "one", "two", "three", "four" }, await Names(db, "Plain"));
+            Assert.Equal(new[] { "one", "two2", "four" }, await Names(db, "Plain"));
         }
 
         [Fact]
