@@ -314,6 +314,10 @@ namespace Galvelin.EntityFramework
         public async Task<T1> GetFieldsAsync<T, T1>(string fields, string where = "", object param = null, IDbTransaction transaction = null) where T : ViewEntity
         {
             GetTabelNameNPrimaryKey<T>();
+            if (string.IsNullOrEmpty(where))
+            {
+                where = " 1=1";
+            }
             if (typeof(T).IsSubclassOf(typeof(AuditableBaseEntity)))
             {
                 return await _dbConnection.QueryFirstOrDefaultAsync<T1>($"SELECT {fields} FROM {_table} WHERE {where} and ISNULL(IsDeleted,0)=0", param, transaction);
@@ -535,7 +539,7 @@ namespace Galvelin.EntityFramework
             if (typeof(T).IsSubclassOf(typeof(AuditableBaseEntity)))
             {
                 GetCurrentUserID();
-                query = $@"Update {_table} Set {fields},EditedBy={_currentUserId},EditedOn='{DateTime.UtcNow.ToString(_sqlDateFormat)}' 
+                query = $@"Update {_table} Set {fields},EditedBy={_currentUserId?.ToString() ?? "null"},EditedOn='{DateTime.UtcNow.ToString(_sqlDateFormat)}' 
                             Where {where}";
             }
             else

@@ -92,6 +92,7 @@ namespace Galvelin.EntityFramework.Tests
             Assert.Equal("banana", await db.GetFieldsAsync<Item, string>("Name", "ItemID=@Id", new { Id = 2 }));
             Assert.Null(await db.GetFieldsAsync<Item, string>("Name", "ItemID=@Id", new { Id = 3 }));
             Assert.Equal("three", await db.GetFieldsAsync<Plain, string>("Name", "PlainID=@Id", new { Id = 3 }));
+            Assert.Equal("apple", await db.GetFieldsAsync<Item, string>("Name"));
         }
 
         [Fact]
@@ -173,6 +174,9 @@ namespace Galvelin.EntityFramework.Tests
             Assert.Equal("1 5", $"{added.AddedBy} {added.ClientID}");
             Assert.Equal(DateTime.UtcNow.ToString("MM-dd-yyyy"), await db.GetByQueryAsync<string>("SELECT AddedOn FROM Items WHERE Name='fig'"));
             Assert.Equal(2, await db.GetByQueryAsync<int>("SELECT EditedBy FROM Items WHERE Name='apricot'"));
+            await db.UpdateAsync<Item>("Name=@Name", "ItemID=@Id", new { Name = "kiwi", Id = 4 });
+            var edited = await db.GetAsync<Item>(4);
+            Assert.Equal("kiwi ", $"{edited.Name} {edited.EditedBy}");
         }
 
         [Fact]
