@@ -74,10 +74,10 @@ namespace Galvelin.EntityFramework
         {
             return searchString?.Split(',').Select(v => v.Trim(' ', '\'')).ToArray();
         }
-        // A posted column name or order ("Name", "Name desc, ID") goes into the SQL as it is, so nothing else may.
+        // A posted column name or order ("Name", "p.[Order Date] desc, ID") goes into the SQL as it is, so nothing else may.
         private static string CheckColumnNames(string names)
         {
-            if (!string.IsNullOrEmpty(names) && !Regex.IsMatch(names, @"^\s*[\w.\[\]]+(\s+(asc|desc))?\s*(,\s*[\w.\[\]]+(\s+(asc|desc))?\s*)*$", RegexOptions.IgnoreCase))
+            if (!string.IsNullOrEmpty(names) && !Regex.IsMatch(names, @"^\s*([\w.]|\[[^\]]*\])+(\s+(asc|desc))?\s*(,\s*([\w.]|\[[^\]]*\])+(\s+(asc|desc))?\s*)*$", RegexOptions.IgnoreCase))
             {
                 throw new ArgumentException("Not a column name or order: " + names);
             }
