@@ -639,16 +639,17 @@ namespace Galvelin.EntityFramework
             model.Query += " Where " + model.WhereCondition;
             if (!string.IsNullOrEmpty(model.SearchString) && !string.IsNullOrEmpty(model.SearchColumnName))
             {
+                CheckColumnNames(model.SearchColumnName);
                 switch (model.SearchOperator)
                 {
                     case "=":
-                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " = @SearchString";
+                        model.Query += " and " + model.SearchColumnName + " = @SearchString";
                         break;
                     case "in":
-                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " in @SearchValues";
+                        model.Query += " and " + model.SearchColumnName + " in @SearchValues";
                         break;
                     default:
-                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " like '%' + @SearchString + '%'";
+                        model.Query += " and " + model.SearchColumnName + " like '%' + @SearchString + '%'";
                         break;
                 }
             }
@@ -760,16 +761,17 @@ namespace Galvelin.EntityFramework
             model.Query += " Where " + model.WhereCondition;
             if (!string.IsNullOrEmpty(model.SearchString))
             {
+                CheckColumnNames(model.SearchColumnName);
                 switch (model.SearchOperator)
                 {
                     case "=":
-                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " = @SearchString";
+                        model.Query += " and " + model.SearchColumnName + " = @SearchString";
                         break;
                     case "in":
-                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " in @SearchValues";
+                        model.Query += " and " + model.SearchColumnName + " in @SearchValues";
                         break;
                     default:
-                        model.Query += " and " + CheckColumnNames(model.SearchColumnName) + " like '%' + @SearchString + '%'";
+                        model.Query += " and " + model.SearchColumnName + " like '%' + @SearchString + '%'";
                         break;
                 }
             }
